@@ -24,7 +24,7 @@ namespace JsValidator
             _config = config;
             _basePath = basePath;
 
-            JavaPath = "java.exe"; // hope java is on path env variable
+            JavaPath = "java"; // hope java is on path env variable
         }
 
         public void Process()
@@ -44,7 +44,7 @@ namespace JsValidator
         private void ValidateJsAssets()
         {
             var assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            var closureCompilerPath = Path.Combine(assemblyPath, @"lib\closure-compiler.jar");
+            var closureCompilerPath = Path.Combine(assemblyPath, "lib", "closure-compiler.jar");
             if (File.Exists(closureCompilerPath) == false)
             {
                 _reporter.ReportError("closure-compiler.jar not found at " + closureCompilerPath);
