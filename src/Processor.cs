@@ -197,9 +197,9 @@ namespace JsValidator
             File.WriteAllText(tempLog + "_", errorMessages);
 
             var lines = errorMessages.Split('\n');
-            // Stepping by four assumes each compiler message spans four lines: header, source
-            // line, caret line, blank.
-            for (int i = 0; i < lines.Length; i += 4)
+            // Every header line is a message, whatever lines (found/required, source, caret)
+            // follow it.
+            for (int i = 0; i < lines.Length; i++)
             {
                 var match = regex.Match(lines[i]);
                 if (match.Success == false)
@@ -222,9 +222,10 @@ namespace JsValidator
                 if (type == ReportEntryType.Warning && _config.IgnoreAllWarnings)
                     continue;
 
-                // Reads two lines past a header; a header within the last two lines would index
-                // past the array.
-                var lastPart = lines[i + 2];
+                // The message's own caret line, the blanks and ^ under its source line, before the
+                // next header; none gives column 1.
+                var lastPart = lines.Skip(i + 1).TakeWhile(l => regex.IsMatch(l) == false)
+                    .FirstOrDefault(l => l.Trim() == "^") ?? "";
                 // Column from the caret line: index of the last space or tab plus two gives a
                 // one-based column just after the indentation.
                 var charIndex = lastPart.LastIndexOfAny(new[] { ' ', '\t' }) + 2;

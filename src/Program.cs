@@ -13,12 +13,9 @@ namespace JsValidator
                 configFilePath = args[0];
             }
 
-            // Read and parsing happen outside the try, so a missing or malformed settings file
-            // escapes as an unhandled exception instead of exit code 0.
-            var config = Config.Deserialize(File.ReadAllText(configFilePath));
-
             try
             {
+                var config = Config.Deserialize(File.ReadAllText(configFilePath));
                 new Processor(new Reporter(), config, Path.GetDirectoryName(configFilePath)).Process();
                 return 0;
             }
