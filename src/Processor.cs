@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -120,18 +121,18 @@ namespace JsValidator
                     }
                 }
             }
-            catch (Exception)
+            catch (Win32Exception)
             {
-                // Any failure starting or reading the process is reported as Java being
-                // unavailable.
+                // Only a java that can't be started is reported as Java being unavailable; any
+                // other failure reaches Process and is reported with its own message.
                 _reporter.Report("Java not installed or not added to system PATH", _config.TreatNoJavaAsWarning ? ReportEntryType.Warning : ReportEntryType.Error);
             }
         }
 
         private void DownloadExtern(string url, string saveTo)
         {
-            var wc = new WebClient();
-            wc.DownloadFile("http://closure-compiler.googlecode.com/svn/trunk/contrib/externs/" + url, saveTo);
+            using (var wc = new WebClient())
+                wc.DownloadFile("http://closure-compiler.googlecode.com/svn/trunk/contrib/externs/" + url, saveTo);
         }
 
         /// <summary>
