@@ -68,13 +68,12 @@ namespace JsValidator
             {
                 // Local externs resolve relative to the executable's folder, not the settings
                 // file.
-                var relativePath = assemblyPath;
-                var pathToExtern = Path.Combine(relativePath, externName);
+                var pathToExtern = Path.Combine(assemblyPath, externName);
 
                 // is a link i.e.
                 if (externName.StartsWith(@"//"))
                 {
-                    var externsDir = Path.Combine(relativePath, "google");
+                    var externsDir = Path.Combine(assemblyPath, "google");
                     var url = externName.Trim(new[] {'/'});
                     var savePath = Path.Combine(externsDir, url);
                     if (File.Exists(savePath) == false)
