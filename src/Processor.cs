@@ -224,11 +224,11 @@ namespace JsValidator
 
                 // The message's own caret line, the blanks and ^ under its source line, before the
                 // next header; none gives column 1.
-                var lastPart = lines.Skip(i + 1).TakeWhile(l => regex.IsMatch(l) == false)
+                var caretLine = lines.Skip(i + 1).TakeWhile(l => regex.IsMatch(l) == false)
                     .FirstOrDefault(l => l.Trim() == "^") ?? "";
                 // Column from the caret line: index of the last space or tab plus two gives a
                 // one-based column just after the indentation.
-                var charIndex = lastPart.LastIndexOfAny(new[] { ' ', '\t' }) + 2;
+                var column = caretLine.LastIndexOfAny(new[] { ' ', '\t' }) + 2;
                 if (type == ReportEntryType.Error)
                     errorsFound = true;
 
@@ -237,7 +237,7 @@ namespace JsValidator
 						match.Groups["message"].Value,
 						match.Groups["fullPath"].Value,
 						match.Groups["lineNumber"].Value,
-						charIndex);
+						column);
             }
         }
 
