@@ -24,9 +24,9 @@ namespace JsValidator
         public static Config Deserialize(string json)
         {
             var serializer = new JavaScriptSerializer();
-            var deserializeObject = serializer.Deserialize<Config>(json);
-            deserializeObject.CheckDefaults();
-            return deserializeObject;
+            var config = serializer.Deserialize<Config>(json);
+            config.CheckDefaults();
+            return config;
         }
 
         private void CheckDefaults()
